@@ -40,8 +40,9 @@ namespace ExRemotePS
             try
             {
                 Runspace remoteRunspace = RunspaceFactory.CreateRunspace(connectionInfo);
-                // mPSh is created only once a runspace exists; Open() runs last so a failed open
-                // can still be disposed through mPSh.
+                // mPSh is created only once a runspace exists, so it is still null when
+                // CreateRunspace throws; Open() runs last so a failed open can still be disposed
+                // through mPSh.
                 if (remoteRunspace != null)
                 {
                     mPSh = PowerShell.Create();
@@ -51,8 +52,11 @@ namespace ExRemotePS
             }
             catch (Exception)
             {
-                mPSh.Runspace.Dispose();
-                mPSh.Dispose();
+                if (mPSh != null)
+                {
+                    mPSh.Runspace.Dispose();
+                    mPSh.Dispose();
+                }
                 return false;
             }
             return true;
