@@ -120,7 +120,7 @@ namespace SqlServerStandIn
         {
             private readonly Stream mInner;
             private int mLeft;
-            public bool Done;
+            public bool Done { get; set; }
 
             public HandshakeStream(Stream inner)
             {
@@ -129,14 +129,18 @@ namespace SqlServerStandIn
 
             public override int Read(byte[] buffer, int offset, int count)
             {
-                if (!Done && mLeft == 0)
+                if (Done)
+                {
+                    return mInner.Read(buffer, offset, count);
+                }
+                if (mLeft == 0)
                 {
                     byte[] header = new byte[8];
                     mInner.ReadExactly(header);
                     mLeft = (header[2] << 8) + header[3] - 8;
                 }
-                int read = mInner.Read(buffer, offset, Done ? count : Math.Min(count, mLeft));
-                mLeft -= Done ? 0 : read;
+                int read = mInner.Read(buffer, offset, Math.Min(count, mLeft));
+                mLeft -= read;
                 return read;
             }
 
