@@ -45,40 +45,45 @@ namespace SQLSMOConnect
             PowerShell powershell = null;
 
             // Create a Runspace and Powershell instance
-            using (Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo))
+            try
             {
-                runspace.Open();
-
-                powershell = PowerShell.Create();
-                powershell.Runspace = runspace;
-
-                string sqlCommand = "Invoke-Sqlcmd";
-                powershell.AddCommand(sqlCommand);
-
-                // now add parameters
-
-                powershell.AddParameter("Query", sqlQuery);
-                powershell.AddParameter("ServerInstance", instanceName);
-                // Invoke-Sqlcmd accepts at most 65535 seconds here, so 65500 stays within range.
-                powershell.AddParameter("QueryTimeout", "65500");
-                powershell.AddParameter("AbortOnError");
-
-                // Invoke the script
-                foreach (PSObject outputItem in powershell.Invoke())
+                using (Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo))
                 {
-                    // Output is enumerated and discarded; only errors thrown by AbortOnError reach
-                    // the caller.
-                    outputItem.ToString();
+                    runspace.Open();
+
+                    powershell = PowerShell.Create();
+                    powershell.Runspace = runspace;
+
+                    string sqlCommand = "Invoke-Sqlcmd";
+                    powershell.AddCommand(sqlCommand);
+
+                    // now add parameters
+
+                    powershell.AddParameter("Query", sqlQuery);
+                    powershell.AddParameter("ServerInstance", instanceName);
+                    // Invoke-Sqlcmd accepts at most 65535 seconds here, so 65500 stays within range.
+                    powershell.AddParameter("QueryTimeout", "65500");
+                    powershell.AddParameter("AbortOnError");
+
+                    // Invoke the script
+                    foreach (PSObject outputItem in powershell.Invoke())
+                    {
+                        // Output is enumerated and discarded; only errors thrown by AbortOnError reach
+                        // the caller.
+                        outputItem.ToString();
+                    }
+
                 }
-
             }
-
-            if (powershell != null)
+            finally
             {
-                // The runspace was already disposed by the using block; the instance still needs
-                // disposing separately.
-                powershell.Runspace.Dispose();
-                powershell.Dispose();
+                if (powershell != null)
+                {
+                    // The runspace was already disposed by the using block; the instance still needs
+                    // disposing separately.
+                    powershell.Runspace.Dispose();
+                    powershell.Dispose();
+                }
             }
 
 
