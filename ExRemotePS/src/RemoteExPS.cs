@@ -103,15 +103,15 @@ namespace ExRemotePS
             int i;
             if (-1 != (i = value.IndexOf(':')))
             {
-                string param1 = value.Substring(0, i);
+                string parameterName = value.Substring(0, i);
                 if (value.Length - i - 1 > 0)
                 {
-                    string param2 = value.Substring(i + 1, value.Length - i - 1);
-                    param2 = param2.ToLower();
-                    if (param2.CompareTo("$false") == 0)
-                        mPSh.AddParameter(param1, false);
-                    else if (param2.CompareTo("$true") == 0)
-                        mPSh.AddParameter(param1, true);
+                    string parameterValue = value.Substring(i + 1, value.Length - i - 1);
+                    parameterValue = parameterValue.ToLower();
+                    if (parameterValue.CompareTo("$false") == 0)
+                        mPSh.AddParameter(parameterName, false);
+                    else if (parameterValue.CompareTo("$true") == 0)
+                        mPSh.AddParameter(parameterName, true);
                 }
             }
             else
