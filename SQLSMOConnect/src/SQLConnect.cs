@@ -54,8 +54,7 @@ namespace SQLSMOConnect
                     powershell = PowerShell.Create();
                     powershell.Runspace = runspace;
 
-                    string sqlCommand = "Invoke-Sqlcmd";
-                    powershell.AddCommand(sqlCommand);
+                    powershell.AddCommand("Invoke-Sqlcmd");
 
                     // now add parameters
 
